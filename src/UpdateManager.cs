@@ -41,7 +41,7 @@ class UpdateManager
         int read;
         while ((read = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0)
         {
-            await fileStream.WriteAsync(buffer.AsMemory(0, read));
+            await fileStream.WriteAsync(buffer, 0, read);
             totalRead += read;
 
             if (totalBytes.HasValue)
@@ -318,7 +318,7 @@ class UpdateManager
     private static bool IsInsideFolder(string baseFolder, string path)
     {
         string root = Path.GetFullPath(string.IsNullOrEmpty(baseFolder) ? "." : baseFolder);
-        if (!root.EndsWith(Path.DirectorySeparatorChar))
+        if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
             root += Path.DirectorySeparatorChar;
         string full = Path.GetFullPath(path);
         return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
