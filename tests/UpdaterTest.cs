@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Windows.Forms;
 using BrareRia.Client.Updater.Core.Utilities;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -46,11 +47,31 @@ public abstract class UpdaterTest : IDisposable
         return path;
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         Environment.CurrentDirectory = previousDirectory;
         Directory.Delete(Root, true);
     }
+
+    // One thread with a message loop for the whole run, as the window has one: Mono posts to the first
+    // thread that made a WindowsFormsSynchronizationContext
+    static readonly Lazy<TaskScheduler> WindowThread = new(() =>
+    {
+        var started = new TaskCompletionSource<TaskScheduler>();
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            started.SetResult(TaskScheduler.FromCurrentSynchronizationContext());
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return started.Task.Result;
+    });
+
+    // Runs the work on the window's thread, so that controls are reported to on the thread that made them
+    protected static Task OnWindowThread(Func<Task> work) =>
+        Task.Factory.StartNew(work, CancellationToken.None, TaskCreationOptions.None, WindowThread.Value).Unwrap();
 
     internal class Reports<T> : List<T>, IProgress<T>
     {
