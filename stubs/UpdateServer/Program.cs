@@ -32,8 +32,9 @@ public static class Program
                 {
                     byte[] body = Answer(context.Request, root);
                     context.Response.StatusCode = body == null ? 404 : 200;
-                    context.Response.ContentLength64 = body?.Length ?? 0;
-                    context.Response.OutputStream.Write(body ?? [], 0, body?.Length ?? 0);
+                    body ??= [];
+                    context.Response.ContentLength64 = body.Length;
+                    context.Response.OutputStream.Write(body, 0, body.Length);
                 }
                 catch (Exception ex)
                 {
