@@ -100,6 +100,11 @@ class UpdateManager
                     }
                     else
                     {
+                        if (string.IsNullOrEmpty(entry.Name)) // a folder entry: make the folder, no file
+                        {
+                            Directory.CreateDirectory(filePath);
+                            continue;
+                        }
                         if (!string.IsNullOrWhiteSpace(Path.GetDirectoryName(filePath)))
                         {
                             Directory.CreateDirectory(Path.GetDirectoryName(filePath));

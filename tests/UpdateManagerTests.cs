@@ -25,7 +25,7 @@ public class UpdateManagerTests : UpdaterTest
     {
         string config = Write("publish/web.config", "client");
         using (var zip = new ZipArchive(File.Create("update_temp.zip"), ZipArchiveMode.Create))
-            foreach (var (name, text) in new[] { ("sub/a.txt", "new"), ("web.config", "server"), ("../evil.txt", "evil") })
+            foreach (var (name, text) in new[] { ("empty/", ""), ("sub/a.txt", "new"), ("web.config", "server"), ("../evil.txt", "evil") })
                 using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
                     writer.Write(text);
         var done = new Reports<int>();
@@ -34,6 +34,7 @@ public class UpdateManagerTests : UpdaterTest
 
         Assert.Equal("new", File.ReadAllText(Path.Combine(Root, "publish", "sub", "a.txt")));
         Assert.Equal("client", File.ReadAllText(config));
+        Assert.True(Directory.Exists(Path.Combine(Root, "publish", "empty")));
         Assert.False(File.Exists(Path.Combine(Root, "evil.txt")));
         Assert.False(File.Exists("update_temp.zip"));
         Assert.Equal([1], done);
