@@ -165,10 +165,12 @@ class UpdateManager
                     if (Program.ExcludedFiles.Contains(willCheckPath) && File.Exists(filePath))
                     {
                         subLbl.Report("Skipping " + item.clientFile.RelativePath);
-                        continue;
                     }
-                    subLbl.Report(filePath ?? "");
-                    File.Delete(filePath);
+                    else
+                    {
+                        subLbl.Report(filePath ?? "");
+                        File.Delete(filePath);
+                    }
                 }
                 catch (Exception ex)
                 {
