@@ -340,7 +340,7 @@ class UpdateManager
 
     public List<FileMetadata> GetFileMetadata()
     {
-        var files = Directory.EnumerateFiles(Program.PublishFolderPath, "*", SearchOption.AllDirectories)
+        return Directory.EnumerateFiles(Program.PublishFolderPath, "*", SearchOption.AllDirectories)
             .Select(filePath => new { filePath, relativePath = MakeRelativePath(Program.PublishFolderPath, filePath) })
             .Select(f => new FileMetadata
             {
@@ -349,7 +349,6 @@ class UpdateManager
                 Hash = ComputeHash(f.filePath)
             })
             .ToList();
-        return files;
     }
 
     private static string ComputeHash(string filePath)
